@@ -37,13 +37,13 @@ namespace Setup.Common.IIS
                     applicationPool = serverManager.ApplicationPools.Add(website.ApplicationPool);
                     applicationPool.AutoStart = true;
 
-                    // NetCore clears the managed runtime version and v4 sets v4.0. Any other value
+                    // NetCore clears the managed runtime version and NetFrameworkV4 sets v4.0. Any other value
                     // keeps the version the new pool was created with.
                     if (website.ManagedRuntimeVersion == ManagedRuntimeVersion.NetCore)
                     {
                         applicationPool.ManagedRuntimeVersion = "";
                     }
-                    else if (website.ManagedRuntimeVersion == ManagedRuntimeVersion.v4)
+                    else if (website.ManagedRuntimeVersion == ManagedRuntimeVersion.NetFrameworkV4)
                     {
                         applicationPool.ManagedRuntimeVersion = "v4.0";
                     }

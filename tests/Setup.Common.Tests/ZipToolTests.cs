@@ -1,0 +1,43 @@
+using Setup.Common.Zip;
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Setup.Common.Tests
+{
+    public class ZipToolTests : TemporaryFolder
+    {
+        [Fact]
+        public void ExtractExecutableFileUnpacksASelfExtractingArchiveIntoAPathWithASpace()
+        {
+            Write("release/app.dll", "app");
+            Write("release/bin/lib.dll", "lib");
+            var archive = Path.Combine(Folder, "release.exe");
+            Run("7z", $"a -sfx/usr/lib/p7zip/7zCon.sfx \"{archive}\" app.dll bin", Path.Combine(Folder, "release"));
+            Run("chmod", $"+x \"{archive}\"", Folder);
+            var destination = Path.Combine(Folder, "site folder");
+
+            new ZipTool().ExtractExecutableFile(archive, destination);
+
+            Assert.Equal("app", File.ReadAllText(Path.Combine(destination, "app.dll")));
+            Assert.Equal("lib", File.ReadAllText(Path.Combine(destination, "bin", "lib.dll")));
+        }
+
+        [Fact]
+        public void ExtractExecutableFileThrowsForAPathNotEndingInExe()
+        {
+            Assert.Throws<ArgumentException>(() => new ZipTool().ExtractExecutableFile(Path.Combine(Folder, "release.7z"), Folder));
+        }
+
+        private static void Run(string program, string arguments, string folder)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(program, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+    }
+}
