@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using Xunit;
 
 namespace Setup.Common.Tests
 {
@@ -21,6 +23,16 @@ namespace Setup.Common.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, content);
             return path;
+        }
+
+        protected static void Run(string program, string arguments, string folder)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(program, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
         }
 
         public virtual void Dispose()

@@ -1,6 +1,5 @@
 using Setup.Common.Zip;
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -30,14 +29,5 @@ namespace Setup.Common.Tests
             Assert.Throws<ArgumentException>(() => new ZipTool().ExtractExecutableFile(Path.Combine(Folder, "release.7z"), Folder));
         }
 
-        private static void Run(string program, string arguments, string folder)
-        {
-            using (var process = Process.Start(new ProcessStartInfo(program, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-            }
-        }
     }
 }
