@@ -37,7 +37,7 @@ namespace Microsoft.Web.Administration
         }
     }
 
-    public class ApplicationPool : ConfigurationElement
+    public class ApplicationPool : RuntimeConfigurationElement
     {
         internal ApplicationPool(XElement element) : base(element)
         {
@@ -73,20 +73,6 @@ namespace Microsoft.Web.Administration
         }
 
         public ApplicationPoolProcessModel ProcessModel => new ApplicationPoolProcessModel(Configuration.Child(Element, "processModel"));
-
-        public ObjectState State => ServerManager.ReadState(Element);
-
-        public ObjectState Start()
-        {
-            ServerManager.RecordState(Element, ObjectState.Started);
-            return State;
-        }
-
-        public ObjectState Stop()
-        {
-            ServerManager.RecordState(Element, ObjectState.Stopped);
-            return State;
-        }
     }
 
     public class ApplicationPoolProcessModel : ConfigurationElement

@@ -28,25 +28,42 @@ namespace Microsoft.Web.Administration
         {
         }
 
-        private static string ConfigurationPath => Environment.GetEnvironmentVariable("APPLICATIONHOST_CONFIG");
+        internal static string ConfigurationPath => Environment.GetEnvironmentVariable("APPLICATIONHOST_CONFIG");
 
         private XElement Section(string sectionPath) => Configuration.Child(document.Root, sectionPath);
+    }
 
-        /// <summary>
-        /// Sets the state on the loaded element and on the same element of the saved file, leaving
-        /// the file's other content as it was saved.
-        /// </summary>
-        internal static void RecordState(XElement element, ObjectState state)
+    /// <summary>
+    /// A site or a pool, whose runtime state is recorded in a state attribute; one with none counts
+    /// as started, as the server starts what it is given.
+    /// </summary>
+    public abstract class RuntimeConfigurationElement : ConfigurationElement
+    {
+        internal RuntimeConfigurationElement(XElement element) : base(element)
         {
-            element.SetAttributeValue("state", state);
-
-            var saved = XDocument.Load(ConfigurationPath);
-            var match = saved.Descendants(element.Name).FirstOrDefault(x => x.Parent.Name == element.Parent.Name && (string)x.Attribute("name") == (string)element.Attribute("name"));
-            match?.SetAttributeValue("state", state);
-            saved.Save(ConfigurationPath);
         }
 
-        internal static ObjectState ReadState(XElement element) => (ObjectState)Enum.Parse(typeof(ObjectState), (string)element.Attribute("state") ?? "Started");
+        public ObjectState State => (ObjectState)Enum.Parse(typeof(ObjectState), (string)Element.Attribute("state") ?? "Started");
+
+        public ObjectState Start() => Record(ObjectState.Started);
+
+        public ObjectState Stop() => Record(ObjectState.Stopped);
+
+        /// <summary>
+        /// Sets the state on the loaded element and on the same element of the saved file at once,
+        /// leaving the file's other content as it was saved.
+        /// </summary>
+        private ObjectState Record(ObjectState state)
+        {
+            Element.SetAttributeValue("state", state);
+
+            var saved = XDocument.Load(ServerManager.ConfigurationPath);
+            var match = saved.Descendants(Element.Name).FirstOrDefault(x => x.Parent.Name == Element.Parent.Name && (string)x.Attribute("name") == (string)Element.Attribute("name"));
+            match?.SetAttributeValue("state", state);
+            saved.Save(ServerManager.ConfigurationPath);
+
+            return state;
+        }
     }
 
     public enum ObjectState

@@ -52,7 +52,7 @@ namespace Microsoft.Web.Administration
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Site : ConfigurationElement
+    public class Site : RuntimeConfigurationElement
     {
         internal Site(XElement element) : base(element)
         {
@@ -71,20 +71,6 @@ namespace Microsoft.Web.Administration
         public IEnumerable<Application> Applications => Element.Elements("application").Select(x => new Application(x));
 
         public ConfigurationElement ApplicationDefaults => new ConfigurationElement(Configuration.Child(Element, "applicationDefaults"));
-
-        public ObjectState State => ServerManager.ReadState(Element);
-
-        public ObjectState Start()
-        {
-            ServerManager.RecordState(Element, ObjectState.Started);
-            return State;
-        }
-
-        public ObjectState Stop()
-        {
-            ServerManager.RecordState(Element, ObjectState.Stopped);
-            return State;
-        }
     }
 
     /// <summary>

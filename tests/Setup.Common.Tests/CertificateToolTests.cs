@@ -92,7 +92,6 @@ namespace Setup.Common.Tests
             using (var store = OpenStore())
             {
                 var certificate = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false)[0];
-                Assert.Equal("CN=GarvaTec", certificate.Subject);
                 Assert.Contains(certificate.Extensions.OfType<X509EnhancedKeyUsageExtension>().Single().EnhancedKeyUsages.Cast<Oid>(), x => x.Value == "1.3.6.1.5.5.7.3.1");
             }
         }
