@@ -59,21 +59,20 @@ namespace Setup.Common.Tests
 
         public override void Dispose()
         {
+            var keyPairs = "/usr/share/.mono/keypairs";
+            Directory.CreateDirectory(keyPairs);
             using (var store = OpenStore())
             {
                 foreach (var certificate in store.Certificates.Cast<X509Certificate2>().Where(x => added.Contains(x.Thumbprint)).ToList())
                 {
                     store.Remove(certificate);
 
-                    // certmgr keeps the key in Mono's machine key pair folder, under a file that
+                    // Mono keeps a stored key in its machine key pair folder, under a file that
                     // holds the key's modulus.
-                    if (certificate.HasPrivateKey)
+                    var modulus = Convert.ToBase64String(((RSA)certificate.PublicKey.Key).ExportParameters(false).Modulus);
+                    foreach (var file in Directory.GetFiles(keyPairs).Where(x => File.ReadAllText(x).Contains(modulus)))
                     {
-                        var modulus = Convert.ToBase64String(((RSA)certificate.PublicKey.Key).ExportParameters(false).Modulus);
-                        foreach (var file in Directory.GetFiles("/usr/share/.mono/keypairs").Where(x => File.ReadAllText(x).Contains(modulus)))
-                        {
-                            File.Delete(file);
-                        }
+                        File.Delete(file);
                     }
                 }
             }
