@@ -64,7 +64,7 @@ namespace Setup.Common.FileManager
 
             // Attributes are reset first because deleting a read-only file, or a folder that holds
             // one, fails. Kept names at any depth are skipped here, so their attributes stay as
-            // they were.
+            // they were; inside a folder that is deleted below they are reset before the delete.
             ClearReadOnlyAttribute(sourceFolder, filesToKeep, foldersToKeep);
 
             foreach (var file in sourceFolder.GetFiles())
@@ -92,7 +92,9 @@ namespace Setup.Common.FileManager
 
                 LogEvent($"CleanFolder: going to delete folder \"{directory.FullName}\"");
 
-                // Recursive delete removes the folder together with everything inside it.
+                // Kept names inside the folder were skipped above, so every attribute in it is
+                // reset before the recursive delete removes it together with everything inside it.
+                ClearReadOnlyAttribute(directory, null, null);
                 directory.Delete(true);
             }
 

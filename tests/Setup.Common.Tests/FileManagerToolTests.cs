@@ -20,6 +20,7 @@ namespace Setup.Common.Tests
             Write("site/bin/old.dll", "delete");
             File.SetAttributes(Write("site/bin/readonly.dll", "delete"), FileAttributes.ReadOnly);
             File.SetAttributes(Write("site/readonly.txt", "delete"), FileAttributes.ReadOnly);
+            File.SetAttributes(Write("site/bin/appsettings.json", "delete"), FileAttributes.ReadOnly);
 
             tool.CleanFolder(Path.Combine(Folder, "site"), new List<string> { "APPSETTINGS.json" }, new List<string> { "Logs" });
 
@@ -29,6 +30,8 @@ namespace Setup.Common.Tests
             Assert.Contains("CleanFolder: starting", messages);
             Assert.Contains($"CleanFolder: going to delete file \"{Path.Combine(Folder, "site", "old.dll")}\"", messages);
             Assert.Contains($"CleanFolder: ignored folder \"{Path.Combine(Folder, "site", "logs")}\"", messages);
+            // A kept name inside a deleted folder loses its read-only flag too, as Windows deletes no read-only file.
+            Assert.Contains($"CleanFolder|ClearReadOnlyAttribute: going to change FileAttributes to Normal for file \"{Path.Combine(Folder, "site", "bin", "appsettings.json")}\"", messages);
             Assert.Contains("CleanFolder: finished", messages);
         }
 
