@@ -345,7 +345,7 @@ namespace Setup.Common.IIS
         private string GetAppsettingsConnectionString(string connectionStringName, string configurationFilename, VirtualDirectory virtualDirectory)
         {
             var config = new Microsoft.Extensions.Configuration.ConfigurationBuilder()
-                .SetBasePath(virtualDirectory.PhysicalPath)
+                .SetBasePath(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath))
                 .AddJsonFile(configurationFilename)
                 .Build();
 
@@ -417,16 +417,15 @@ namespace Setup.Common.IIS
                             }
                             else
                             {
-                                // Exact mode joins the physical path with the marker name;
-                                // environment variables are expanded in the existence test below.
-                                filePath = Path.Combine(virtualDirectory.PhysicalPath, uniqueFile);
+                                // Exact mode joins the expanded physical path with the marker name.
+                                filePath = Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), uniqueFile);
                             }
 
                             if (File.Exists(Environment.ExpandEnvironmentVariables(filePath)))
                             {
                                 // The version comes from the separate version file when one is
                                 // given, and otherwise from the marker file itself.
-                                var file = !string.IsNullOrEmpty(fileToGetVersionFrom) ? FileVersionInfo.GetVersionInfo(Path.Combine(virtualDirectory.PhysicalPath, fileToGetVersionFrom)) : FileVersionInfo.GetVersionInfo(filePath);
+                                var file = !string.IsNullOrEmpty(fileToGetVersionFrom) ? FileVersionInfo.GetVersionInfo(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom)) : FileVersionInfo.GetVersionInfo(filePath);
                                 // The Website is built while the ServerManager is still open,
                                 // because it receives the live pool, site and directory objects.
                                 return new Website(serverManager.ApplicationPools[application.ApplicationPoolName], site, virtualDirectory, file.FileVersion);
@@ -549,12 +548,12 @@ namespace Setup.Common.IIS
                                         // When a version file is required but missing, the next
                                         // marker is tried. The site is left out if no marker
                                         // yields a version.
-                                        if (!File.Exists(Path.Combine(virtualDirectory.PhysicalPath, fileToGetVersionFrom)))
+                                        if (!File.Exists(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom)))
                                         {
                                             continue;
                                         }
 
-                                        file = FileVersionInfo.GetVersionInfo(Path.Combine(virtualDirectory.PhysicalPath, fileToGetVersionFrom));
+                                        file = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom));
                                     }
                                     else
                                     {
@@ -606,12 +605,12 @@ namespace Setup.Common.IIS
                                             FileVersionInfo file;
                                             if (!string.IsNullOrEmpty(fileToGetVersionFrom))
                                             {
-                                                if (!File.Exists(Path.Combine(virtualDirectory.PhysicalPath, fileToGetVersionFrom)))
+                                                if (!File.Exists(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom)))
                                                 {
                                                     continue;
                                                 }
 
-                                                file = FileVersionInfo.GetVersionInfo(Path.Combine(virtualDirectory.PhysicalPath, fileToGetVersionFrom));
+                                                file = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom));
                                             }
                                             else
                                             {
@@ -640,7 +639,8 @@ namespace Setup.Common.IIS
         {
             var uri = new Uri(address);
             var host = uri.Host.ToLower();
-            if (host == "localhost" || host == "127.0.0.1" || host == "::1")
+            // Uri.Host keeps the brackets of an IPv6 address.
+            if (host == "localhost" || host == "127.0.0.1" || host == "[::1]")
             {
                 host = "0.0.0.0";
             }

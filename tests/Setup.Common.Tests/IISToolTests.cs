@@ -27,6 +27,7 @@ namespace Setup.Common.Tests
         {
             configuration = Path.Combine(Folder, "applicationHost.config");
             Environment.SetEnvironmentVariable("APPLICATIONHOST_CONFIG", configuration);
+            Environment.SetEnvironmentVariable("SETUP_COMMON_SITES", Folder);
         }
 
         private void Configure(string sites, string modules = "")
@@ -56,6 +57,11 @@ namespace Setup.Common.Tests
             return $"<site name=\"{name}\" id=\"{++lastId}\"><application path=\"/\" applicationPool=\"{pool}\"><virtualDirectory path=\"{virtualDirectory}\" physicalPath=\"{path}\" /></application>" +
                 $"<bindings>{string.Concat(bindings.Split(' ').Select(x => $"<binding protocol=\"{x.Split('/')[0]}\" bindingInformation=\"{x.Split('/')[1]}\" />"))}</bindings></site>";
         }
+
+        /// <summary>
+        /// A site whose physical path starts with an environment variable, as IIS paths often do.
+        /// </summary>
+        private string SiteUnderVariable(string name, string pool, string bindings, params string[] files) => Site(name, pool, bindings, files).Replace(Folder, "%SETUP_COMMON_SITES%");
 
         private XElement Saved(string elementName, string name) => XDocument.Load(configuration).Descendants(elementName).Single(x => (string)x.Attribute("name") == name);
 
@@ -95,7 +101,8 @@ namespace Setup.Common.Tests
         [Fact]
         public void GetWebsiteByNameFindsTheProductSiteWithItsVersion()
         {
-            Configure(Site("Server", "DefaultAppPool", "http/*:8081:", "SessoesService.asmx", "bin/MedicineOneServer.dll") + Site("Tool", "CorePool", "http/*:8082:", "Tool.exe"));
+            Configure(Site("Server", "DefaultAppPool", "http/*:8081:", "SessoesService.asmx", "bin/MedicineOneServer.dll") + Site("Tool", "CorePool", "http/*:8082:", "Tool.exe") +
+                SiteUnderVariable("VariableServer", "DefaultAppPool", "http/*:8083:", "SessoesService.asmx", "bin/MedicineOneServer.dll") + SiteUnderVariable("VariableApi", "CorePool", "http/*:8084:", "MedicineOne.API.exe"));
 
             var website = tool.GetMedicineOneServerWebsiteByName("Server");
 
@@ -111,16 +118,20 @@ namespace Setup.Common.Tests
             Assert.Null(tool.GetMedicineOneServerWebsiteByName("Unknown"));
             Assert.Null(tool.GetMedicineOneServerWebsiteByName("Tool"));
             Assert.Equal(ManagedRuntimeVersion.NetCore, tool.GetWebsiteByNameAndFilename("Tool", "*.exe").ManagedRuntimeVersion);
+            Assert.Equal(dllVersion, tool.GetMedicineOneServerWebsiteByName("VariableServer").Version);
+            Assert.Equal("VariableApi", tool.GetMedicineOneAPIWebsiteByName("VariableApi").SiteName);
         }
 
         [Fact]
         public void GetByAddressFindsTheSiteBoundToThatPort()
         {
-            Configure(Site("Identity", "CorePool", "http/*:5001:", "MedicineOneIdentity.STS.Identity.exe") + Site("Legacy", "DefaultAppPool", "https/*:5002:", "MedicineOneLegacyServices.svc", "bin/MedicineOne.LegacyServices.dll"));
+            Configure(Site("Identity", "CorePool", "http/*:5001:", "MedicineOneIdentity.STS.Identity.exe") + Site("Legacy", "DefaultAppPool", "https/*:5002:", "MedicineOneLegacyServices.svc", "bin/MedicineOne.LegacyServices.dll") +
+                SiteUnderVariable("VariableLegacy", "DefaultAppPool", "http/*:5003:", "MedicineOneLegacyServices.svc", "bin/MedicineOne.LegacyServices.dll"));
 
             Assert.Equal("Identity", tool.GetMedicineOneIdentityByAddress("http://localhost:5001").SiteName);
             Assert.Null(tool.GetMedicineOneIdentityByAddress("http://localhost:5002"));
             Assert.Equal(dllVersion, tool.GetMedicineOneLegacyServiceByAddress("https://127.0.0.1:5002/").Version);
+            Assert.Equal("VariableLegacy", tool.GetMedicineOneLegacyServiceByAddress("http://localhost:5003").SiteName);
         }
 
         [Fact]
@@ -128,17 +139,19 @@ namespace Setup.Common.Tests
         {
             Configure(Site("Api1", "CorePool", "http/*:6001:", "MedicineOneAPI.API.exe") + Site("Api2", "CorePool", "http/*:6002:", "MedicineOne.API.exe") +
                 Site("Identity", "CorePool", "http/*:6003:", "MedicineOneIdentity.exe") + Site("Legacy", "DefaultAppPool", "http/*:6004:", "MedicineOneLegacyServices.svc", "bin/MedicineOne.LegacyServices.dll") +
-                Site("LegacyWithoutVersion", "DefaultAppPool", "http/*:6005:", "MedicineOneLegacyServices.svc"));
+                Site("LegacyWithoutVersion", "DefaultAppPool", "http/*:6005:", "MedicineOneLegacyServices.svc") +
+                SiteUnderVariable("VariableLegacy", "DefaultAppPool", "http/*:6006:", "MedicineOneLegacyServices.svc", "bin/MedicineOne.LegacyServices.dll"));
 
             Assert.Equal(new[] { "Api1", "Api2" }, tool.ListMedicineOneAPIWebsites().Select(x => x.SiteName));
-            Assert.Equal(new[] { "Legacy" }, tool.ListMedicineOneLegacyServicesWebsites().Select(x => x.SiteName));
+            Assert.Equal(new[] { "Legacy", "VariableLegacy" }, tool.ListMedicineOneLegacyServicesWebsites().Select(x => x.SiteName));
             Assert.Equal(new[] { "Api1", "Api2", "Identity" }, tool.ListWebsitesByFilename("*.exe").Select(x => x.SiteName));
         }
 
         [Fact]
         public void ConnectionStringsAreReadFromTheSitesConfigurationFiles()
         {
-            Configure(Site("Api", "CorePool", "http/*:7001:", "appsettings.json") + Site("Server", "DefaultAppPool", "http/*:7002:") + Site("Bare", "CorePool", "http/*:7003:"));
+            Configure(Site("Api", "CorePool", "http/*:7001:", "appsettings.json") + Site("Server", "DefaultAppPool", "http/*:7002:") + Site("Bare", "CorePool", "http/*:7003:") +
+                SiteUnderVariable("VariableApi", "CorePool", "http/*:7004:", "appsettings.json"));
             Write("Server/web.config", "<configuration><connectionStrings><add name=\"MedicineOneConnectionString\" connectionString=\"Server=legacy\" /></connectionStrings></configuration>");
             Write("Bare/appsettings.json", "{ \"ConnectionStrings\": { } }");
 
@@ -146,6 +159,7 @@ namespace Setup.Common.Tests
             Assert.Equal("Server=identity", tool.GetMedicineOneIdentityConnectionString("Api"));
             Assert.Equal("Server=legacy", tool.GetMedicineOneConnectionStringFromMedicineOneServerWebsite("Server"));
             Assert.Null(tool.GetMedicineOneConnectionStringFromMedicineOneAPIWebsite("Bare"));
+            Assert.Equal("Server=api", tool.GetMedicineOneConnectionStringFromMedicineOneAPIWebsite("VariableApi"));
         }
 
         [Fact]
