@@ -109,7 +109,9 @@ namespace Setup.Common.Certificates
         /// <summary>
         /// AddCommand chains Get-ChildItem for the thumbprint path into Export-PfxCertificate as
         /// one pipeline, writing the certificate to filePath. The password is turned into a
-        /// SecureString for the cmdlet's -Password parameter. The output of Invoke is discarded.
+        /// SecureString for the cmdlet's -Password parameter. The output of Invoke is discarded, but
+        /// the first error that the cmdlets report without throwing, such as a thumbprint that is
+        /// not in the store or a file that cannot be written, is thrown.
         /// </summary>
         public void ExportCertificate(string filePath, string certificateHash, string certificatePassword)
         {
@@ -122,6 +124,11 @@ namespace Setup.Common.Certificates
                 powerShell.AddParameter("-Password", ConvertToSecureString(certificatePassword));
 
                 powerShell.Invoke();
+
+                if (powerShell.HadErrors)
+                {
+                    throw powerShell.Streams.Error[0].Exception;
+                }
             }
         }
 

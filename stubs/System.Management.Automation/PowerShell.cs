@@ -1,9 +1,11 @@
 /*
  * Stand-in for Windows PowerShell's hosting API (System.Management.Automation), whose certificate
  * cmdlets this machine lacks. It holds what CertificateTool calls: Create, AddCommand, AddParameter,
- * Invoke and Dispose. Invoke runs the added commands as one pipeline, each one's output going to the
- * next, and does the real work of New-SelfSignedCertificate, Get-ChildItem on the cert: drive and
- * Export-PfxCertificate on the machine's certificate stores; any other command throws.
+ * Invoke, HadErrors, Streams.Error and Dispose. Invoke runs the added commands as one pipeline, each
+ * one's output going to the next, and does the real work of New-SelfSignedCertificate, Get-ChildItem
+ * on the cert: drive and Export-PfxCertificate on the machine's certificate stores; any other
+ * command throws. A path with no certificate and a file that cannot be written are non-terminating
+ * errors: Invoke does not throw them but adds them to Streams.Error.
  */
 using System;
 using System.Collections.Generic;
@@ -31,6 +33,10 @@ namespace System.Management.Automation
         }
 
         public static PowerShell Create() => new PowerShell();
+
+        public PSDataStreams Streams { get; } = new PSDataStreams();
+
+        public bool HadErrors => Streams.Error.Count > 0;
 
         public PowerShell AddCommand(string cmdlet)
         {
@@ -62,16 +68,21 @@ namespace System.Management.Automation
         {
         }
 
-        private static IEnumerable<object> Run(string name, Dictionary<string, object> parameters, List<object> input)
+        private IEnumerable<object> Run(string name, Dictionary<string, object> parameters, List<object> input)
         {
             switch (name.ToLowerInvariant())
             {
                 case "new-selfsignedcertificate":
                     return new[] { NewSelfSignedCertificate(parameters) };
                 case "get-childitem":
-                    return GetCertificates((string)parameters["Path"]);
+                    var certificates = GetCertificates((string)parameters["Path"]);
+                    if (certificates.Count == 0)
+                    {
+                        Streams.Error.Add(new ErrorRecord(new FileNotFoundException($"No certificate is at the path '{parameters["Path"]}'.")));
+                    }
+                    return certificates;
                 case "export-pfxcertificate":
-                    return input.Cast<X509Certificate2>().Select(x => ExportPfxCertificate(x, (string)parameters["FilePath"], (SecureString)parameters["Password"])).ToList();
+                    return input.Cast<X509Certificate2>().Select(x => ExportPfxCertificate(x, (string)parameters["FilePath"], (SecureString)parameters["Password"])).Where(x => x != null).ToList();
                 default:
                     throw new InvalidOperationException($"The term '{name}' is not recognized as the name of a cmdlet.");
             }
@@ -152,13 +163,41 @@ namespace System.Management.Automation
             return store;
         }
 
-        private static FileInfo ExportPfxCertificate(X509Certificate2 certificate, string filePath, SecureString password)
+        private FileInfo ExportPfxCertificate(X509Certificate2 certificate, string filePath, SecureString password)
         {
-            File.WriteAllBytes(filePath, certificate.Export(X509ContentType.Pfx, password));
+            try
+            {
+                File.WriteAllBytes(filePath, certificate.Export(X509ContentType.Pfx, password));
+            }
+            catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
+            {
+                Streams.Error.Add(new ErrorRecord(exception));
+                return null;
+            }
+
             return new FileInfo(filePath);
         }
 
         private static IEnumerable<string> Strings(object value) => value as string[] ?? new[] { (string)value };
+    }
+
+    public class PSDataStreams
+    {
+        public PSDataCollection<ErrorRecord> Error { get; } = new PSDataCollection<ErrorRecord>();
+    }
+
+    public class PSDataCollection<T> : Collection<T>
+    {
+    }
+
+    public class ErrorRecord
+    {
+        public ErrorRecord(Exception exception)
+        {
+            Exception = exception;
+        }
+
+        public Exception Exception { get; }
     }
 
     public class PSObject

@@ -23,9 +23,18 @@ namespace Setup.Common.Tests
         /// </summary>
         private string MakePfx(string name, params string[] extensions)
         {
-            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {name}.key -out {name}.pem -days 30 -subj /CN={name} " + string.Concat(extensions.Select(x => $"-addext {x} ")), Folder);
-            Run("openssl", $"pkcs12 -export -legacy -in {name}.pem -inkey {name}.key -out {name}.pfx -passout pass:pw", Folder);
-            return Path.Combine(Folder, name + ".pfx");
+            var pfx = Path.Combine(Folder, name + ".pfx");
+
+            // Mono's store may lose a key whose private exponent starts with a zero byte, so such a
+            // key is made again.
+            do
+            {
+                Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {name}.key -out {name}.pem -days 30 -subj /CN={name} " + string.Concat(extensions.Select(x => $"-addext {x} ")), Folder);
+                Run("openssl", $"pkcs12 -export -legacy -in {name}.pem -inkey {name}.key -out {name}.pfx -passout pass:pw", Folder);
+            }
+            while (((RSA)new X509Certificate2(pfx, "pw", X509KeyStorageFlags.Exportable).PrivateKey).ExportParameters(true).D[0] == 0);
+
+            return pfx;
         }
 
         /// <summary>
@@ -106,6 +115,11 @@ namespace Setup.Common.Tests
             var exported = new X509Certificate2(path, "secret");
             Assert.Equal(thumbprint, exported.Thumbprint);
             Assert.True(exported.HasPrivateKey);
+
+            // Both failures are errors that the cmdlets report without throwing.
+            Assert.ThrowsAny<IOException>(() => tool.ExportCertificate(Path.Combine(Folder, "unknown.pfx"), "00112233445566778899AABBCCDDEEFF00112233", "secret"));
+            Assert.ThrowsAny<IOException>(() => tool.ExportCertificate(Path.Combine(Folder, "missing", "exported.pfx"), thumbprint, "secret"));
+            Assert.False(File.Exists(Path.Combine(Folder, "unknown.pfx")));
         }
 
         [Fact]
