@@ -1,6 +1,6 @@
 /*
  * Unpacks a self-extracting archive by running it with an output-folder switch and a yes switch,
- * and blocks until it exits.
+ * blocks until it exits and throws when it exits with an error code.
  */
 using System;
 using System.Diagnostics;
@@ -22,14 +22,22 @@ namespace Setup.Common.Zip
             // The destination is wrapped in quotes so a path with spaces stays one argument. The
             // window is hidden, and WaitForExit below makes the call return only after extraction
             // ends.
-            var process = Process.Start(new ProcessStartInfo
+            using (var process = Process.Start(new ProcessStartInfo
             {
                 FileName = executablePath,
                 Arguments = "-o\"" + destinationFolderPath + "\" -y",
                 WindowStyle = ProcessWindowStyle.Hidden,
-            });
+            }))
+            {
+                process.WaitForExit();
 
-            process.WaitForExit();
+                // A failed extraction, such as of a corrupt archive or onto a full disk, ends with
+                // a nonzero exit code.
+                if (process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException($"\"{executablePath}\" exited with code {process.ExitCode}.");
+                }
+            }
         }
     }
 }

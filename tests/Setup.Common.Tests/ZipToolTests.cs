@@ -21,6 +21,13 @@ namespace Setup.Common.Tests
 
             Assert.Equal("app", File.ReadAllText(Path.Combine(destination, "app.dll")));
             Assert.Equal("lib", File.ReadAllText(Path.Combine(destination, "bin", "lib.dll")));
+
+            // A truncated archive makes the extractor exit with an error code.
+            using (var file = File.OpenWrite(archive))
+            {
+                file.SetLength(file.Length - 10);
+            }
+            Assert.Throws<InvalidOperationException>(() => new ZipTool().ExtractExecutableFile(archive, Path.Combine(Folder, "broken")));
         }
 
         [Fact]
