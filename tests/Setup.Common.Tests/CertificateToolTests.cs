@@ -25,14 +25,16 @@ namespace Setup.Common.Tests
         {
             var pfx = Path.Combine(Folder, name + ".pfx");
 
-            // Mono's store may lose a key whose private exponent starts with a zero byte, so such a
-            // key is made again.
+            // Mono's store may lose a key whose D, DP, DQ or InverseQ starts with a zero byte, so
+            // such a key is made again.
+            RSAParameters key;
             do
             {
                 Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {name}.key -out {name}.pem -days 30 -subj /CN={name} " + string.Concat(extensions.Select(x => $"-addext {x} ")), Folder);
                 Run("openssl", $"pkcs12 -export -legacy -in {name}.pem -inkey {name}.key -out {name}.pfx -passout pass:pw", Folder);
+                key = ((RSA)new X509Certificate2(pfx, "pw", X509KeyStorageFlags.Exportable).PrivateKey).ExportParameters(true);
             }
-            while (((RSA)new X509Certificate2(pfx, "pw", X509KeyStorageFlags.Exportable).PrivateKey).ExportParameters(true).D[0] == 0);
+            while (new[] { key.D, key.DP, key.DQ, key.InverseQ }.Any(x => x[0] == 0));
 
             return pfx;
         }
