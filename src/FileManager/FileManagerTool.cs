@@ -55,9 +55,9 @@ namespace Setup.Common.FileManager
         {
             LogEvent("CleanFolder: starting");
 
-            var sourceFolder = new DirectoryInfo(folderPath);
+            var folder = new DirectoryInfo(folderPath);
 
-            if (!sourceFolder.Exists)
+            if (!folder.Exists)
             {
                 throw new DirectoryNotFoundException($"\"{folderPath}\" does not exist");
             }
@@ -65,9 +65,9 @@ namespace Setup.Common.FileManager
             // Attributes are reset first because deleting a read-only file, or a folder that holds
             // one, fails. Kept names at any depth are skipped here, so their attributes stay as
             // they were; inside a folder that is deleted below they are reset before the delete.
-            ClearReadOnlyAttribute(sourceFolder, filesToKeep, foldersToKeep);
+            ClearReadOnlyAttribute(folder, filesToKeep, foldersToKeep);
 
-            foreach (var file in sourceFolder.GetFiles())
+            foreach (var file in folder.GetFiles())
             {
                 if (filesToKeep != null && filesToKeep.Contains(file.Name, StringComparer.OrdinalIgnoreCase))
                 {
@@ -81,7 +81,7 @@ namespace Setup.Common.FileManager
                 file.Delete();
             }
 
-            foreach (var directory in sourceFolder.GetDirectories())
+            foreach (var directory in folder.GetDirectories())
             {
                 if (foldersToKeep != null && foldersToKeep.Contains(directory.Name, StringComparer.OrdinalIgnoreCase))
                 {

@@ -102,7 +102,7 @@ namespace Setup.Common.IIS
         /// </summary>
         public Website GetMedicineOneIdentityByAddress(string address)
         {
-            return GetWebsitesByAddress(address, ConstantWebsiteUniqueFile.MedicineOneIdentityUniqueFile);
+            return GetWebsiteByAddress(address, ConstantWebsiteUniqueFile.MedicineOneIdentityUniqueFile);
         }
 
         public string GetMedicineOneIdentityConnectionString(string websiteName)
@@ -121,7 +121,7 @@ namespace Setup.Common.IIS
         /// </summary>
         public Website GetMedicineOneLegacyServiceByAddress(string address)
         {
-            return GetWebsitesByAddress(address, new List<string> { ConstantWebsiteUniqueFile.MedicineOneLegacyServicesUniqueFile }, ConstantWebsiteVersionFile.MedicineOneLegacyServicesVersionFile);
+            return GetWebsiteByAddress(address, new List<string> { ConstantWebsiteUniqueFile.MedicineOneLegacyServicesUniqueFile }, ConstantWebsiteVersionFile.MedicineOneLegacyServicesVersionFile);
         }
 
         public Website GetMedicineOneLegacyServicesWebsiteByName(string websiteName)
@@ -408,10 +408,10 @@ namespace Setup.Common.IIS
                             {
                                 if (Directory.Exists(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath)))
                                 {
-                                    var fileExists = Directory.GetFiles(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), uniqueFile).FirstOrDefault();
-                                    if (fileExists != null)
+                                    var foundFile = Directory.GetFiles(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), uniqueFile).FirstOrDefault();
+                                    if (foundFile != null)
                                     {
-                                        filePath = fileExists;
+                                        filePath = foundFile;
                                     }
                                 }
                             }
@@ -425,10 +425,10 @@ namespace Setup.Common.IIS
                             {
                                 // The version comes from the separate version file when one is
                                 // given, and otherwise from the marker file itself.
-                                var file = !string.IsNullOrEmpty(fileToGetVersionFrom) ? FileVersionInfo.GetVersionInfo(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom)) : FileVersionInfo.GetVersionInfo(filePath);
+                                var versionInfo = !string.IsNullOrEmpty(fileToGetVersionFrom) ? FileVersionInfo.GetVersionInfo(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom)) : FileVersionInfo.GetVersionInfo(filePath);
                                 // The Website is built while the ServerManager is still open,
                                 // because it receives the live pool, site and directory objects.
-                                return new Website(serverManager.ApplicationPools[application.ApplicationPoolName], site, virtualDirectory, file.FileVersion);
+                                return new Website(serverManager.ApplicationPools[application.ApplicationPoolName], site, virtualDirectory, versionInfo.FileVersion);
                             }
                         }
                     }
@@ -528,10 +528,10 @@ namespace Setup.Common.IIS
                                 {
                                     if (Directory.Exists(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath)))
                                     {
-                                        var fileExists = Directory.GetFiles(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), uniqueFile).FirstOrDefault();
-                                        if (fileExists != null)
+                                        var foundFile = Directory.GetFiles(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), uniqueFile).FirstOrDefault();
+                                        if (foundFile != null)
                                         {
-                                            filePath = fileExists;
+                                            filePath = foundFile;
                                         }
                                     }
                                 }
@@ -542,7 +542,7 @@ namespace Setup.Common.IIS
 
                                 if (File.Exists(Environment.ExpandEnvironmentVariables(filePath)))
                                 {
-                                    FileVersionInfo file = null;
+                                    FileVersionInfo versionInfo = null;
                                     if (!string.IsNullOrEmpty(fileToGetVersionFrom))
                                     {
                                         // When a version file is required but missing, the next
@@ -553,14 +553,14 @@ namespace Setup.Common.IIS
                                             continue;
                                         }
 
-                                        file = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom));
+                                        versionInfo = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom));
                                     }
                                     else
                                     {
-                                        file = FileVersionInfo.GetVersionInfo(filePath);
+                                        versionInfo = FileVersionInfo.GetVersionInfo(filePath);
                                     }
 
-                                    var website = new Website(serverManager.ApplicationPools[application.ApplicationPoolName], site, virtualDirectory, file.FileVersion);
+                                    var website = new Website(serverManager.ApplicationPools[application.ApplicationPoolName], site, virtualDirectory, versionInfo.FileVersion);
                                     websites.Add(website);
                                     break;
                                 }
@@ -580,7 +580,7 @@ namespace Setup.Common.IIS
         /// address, and whose first application's first virtual directory holds a marker with a
         /// readable version. Otherwise returns null.
         /// </summary>
-        private Website GetWebsitesByAddress(string address, List<string> uniqueFiles, string fileToGetVersionFrom = null)
+        private Website GetWebsiteByAddress(string address, List<string> uniqueFiles, string fileToGetVersionFrom = null)
         {
             using (var serverManager = new ServerManager())
             {
@@ -602,7 +602,7 @@ namespace Setup.Common.IIS
                                         var filePath = Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), uniqueFile);
                                         if (File.Exists(Environment.ExpandEnvironmentVariables(filePath)))
                                         {
-                                            FileVersionInfo file;
+                                            FileVersionInfo versionInfo;
                                             if (!string.IsNullOrEmpty(fileToGetVersionFrom))
                                             {
                                                 if (!File.Exists(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom)))
@@ -610,14 +610,14 @@ namespace Setup.Common.IIS
                                                     continue;
                                                 }
 
-                                                file = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom));
+                                                versionInfo = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath), fileToGetVersionFrom));
                                             }
                                             else
                                             {
-                                                file = FileVersionInfo.GetVersionInfo(filePath);
+                                                versionInfo = FileVersionInfo.GetVersionInfo(filePath);
                                             }
 
-                                            return new Website(serverManager.ApplicationPools[application.ApplicationPoolName], site, virtualDirectory, file.FileVersion);
+                                            return new Website(serverManager.ApplicationPools[application.ApplicationPoolName], site, virtualDirectory, versionInfo.FileVersion);
                                         }
                                     }
                                     break;

@@ -26,14 +26,14 @@ namespace Setup.Common.IIS.Models
 
             // Only IP/port/host bindings are kept, so no other binding ever reaches Bindings or
             // the address choice.
-            var binding = site.Bindings.Where(x => x.IsIPPortHostBinding).ToList();
+            var bindings = site.Bindings.Where(x => x.IsIPPortHostBinding).ToList();
 
-            SetBindings(binding);
+            SetBindings(bindings);
             SetManagedRuntimeVersion(applicationPool.ManagedRuntimeVersion);
 
             Path = virtualDirectory.PhysicalPath;
             // virtualDirectory.Path is the virtual path that is appended after the host and port.
-            Address = GetAddress(binding, virtualDirectory.Path);
+            Address = GetAddress(bindings, virtualDirectory.Path);
 
             Version = version;
         }
