@@ -162,7 +162,7 @@ namespace Setup.Common.IIS
                     {
                         if (item.Key.Equals("name", StringComparison.OrdinalIgnoreCase))
                         {
-                            if (item.Value.ToString().Equals("aspnetcoremodulev2", StringComparison.OrdinalIgnoreCase))
+                            if (item.Value.Equals("aspnetcoremodulev2", StringComparison.OrdinalIgnoreCase))
                             {
                                 return true;
                             }
@@ -373,9 +373,7 @@ namespace Setup.Common.IIS
         /// </summary>
         private Website GetWebsiteByNameAndUniqueFile(string websiteName, string uniqueFile, string fileToGetVersionFrom = null, bool useSearchLike = false)
         {
-            var uniqueFiles = new List<string> { uniqueFile };
-
-            return GetWebsiteByNameAndUniqueFile(websiteName, uniqueFiles, fileToGetVersionFrom, useSearchLike);
+            return GetWebsiteByNameAndUniqueFile(websiteName, new List<string> { uniqueFile }, fileToGetVersionFrom, useSearchLike);
         }
 
         /// <summary>
@@ -496,8 +494,7 @@ namespace Setup.Common.IIS
         /// </summary>
         private List<Website> ListWebsitesByUniqueFile(string uniqueFile, string fileToGetVersionFrom = null, bool useSearchLike = false)
         {
-            var uniqueFiles = new List<string> { uniqueFile };
-            return ListWebsitesByUniqueFile(uniqueFiles, fileToGetVersionFrom, useSearchLike);
+            return ListWebsitesByUniqueFile(new List<string> { uniqueFile }, fileToGetVersionFrom, useSearchLike);
         }
 
         /// <summary>
@@ -560,8 +557,7 @@ namespace Setup.Common.IIS
                                         versionInfo = FileVersionInfo.GetVersionInfo(filePath);
                                     }
 
-                                    var website = new Website(serverManager.ApplicationPools[application.ApplicationPoolName], site, virtualDirectory, versionInfo.FileVersion);
-                                    websites.Add(website);
+                                    websites.Add(new Website(serverManager.ApplicationPools[application.ApplicationPoolName], site, virtualDirectory, versionInfo.FileVersion));
                                     break;
                                 }
                             }

@@ -62,8 +62,7 @@ namespace Setup.Common.IIS.Models
             {
                 // Each server binding becomes a new Binding built from its protocol, host,
                 // endpoint and certificate hash.
-                var b = new Binding(binding.Protocol, binding.Host, binding.EndPoint, binding.CertificateHash);
-                Bindings.Add(b);
+                Bindings.Add(new Binding(binding.Protocol, binding.Host, binding.EndPoint, binding.CertificateHash));
             }
         }
 
