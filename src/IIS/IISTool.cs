@@ -179,7 +179,7 @@ namespace Setup.Common.IIS
         /// </summary>
         public bool IsPortValid(int port)
         {
-            return !(port < 1 || port > 65535);
+            return !(port < 1 || port > IPEndPoint.MaxPort);
         }
 
         /// <summary>
